@@ -137,6 +137,19 @@ namespace Tests
         }
 
         [Fact]
+        public void GraphThatStartsANewPageTakesTheRestOfItsRowThere()
+        {
+            CopyImage("rgb.png", "small.png");
+            CopyImage("graph.png", "g1.png");
+            CopyImage("graph.png", "g2.png");
+            using PdfDocument pdf = Build("<report><graphlist x='40' y='650'><graph path='small.png'/>" +
+                    "<graph path='g1.png'/><graph path='g2.png'/></graphlist></report>");
+            Assert.Equal(2, pdf.NumberOfPages);
+            var tops = pdf.GetPage(2).GetImages().Select(i => i.BoundingBox.Top).ToList();
+            Assert.Equal(new[] { 742.0, 742.0 }, tops);
+        }
+
+        [Fact]
         public void TableSpreadsOverPagesAndEndsItsPage()
         {
             StringBuilder rows = new StringBuilder("<row><c>Name</c><c>Value</c><c>Unit</c></row>");

@@ -258,7 +258,11 @@ namespace TelreTra
             }
             
             //Build the image
-            Image img = new Image(pdf, new FileStream(fullPath, FileMode.Open, FileAccess.Read), ImageType.PNG);
+            Image img;
+            using (FileStream imageStream = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
+            {
+                img = new Image(pdf, imageStream, ImageType.PNG);
+            }
             // Scaling comes before the page-break test so the test uses the scaled height. y grows
             // down the page, so page.height - y is the room left below. A graph that does not fit
             // starts a new page at y = 50.
@@ -439,7 +443,14 @@ namespace TelreTra
 
                     // A graph that is not found still takes a slot in the row. It reports its
                     // input position back, so x shifts by spaceX alone.
+                    Page rowPage = page;
                     addGraph(ref page, node.ChildNodes[i], xS, yS, scale, font, fontSize, out lastX, out lastY);
+
+                    // A graph that started a new page at y = 50 takes the rest of its row there.
+                    if (page != rowPage)
+                    {
+                        yS = 50;
+                    }
 
                     //Move to the right
                     current++;
@@ -863,7 +874,10 @@ namespace TelreTra
                 }
 
                 //Add the image
-                img = new Image(pdf, new FileStream(fullPath, FileMode.Open, FileAccess.Read), ImageType.PNG);
+                using (FileStream imageStream = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
+                {
+                    img = new Image(pdf, imageStream, ImageType.PNG);
+                }
                 img.SetPosition(x, y);
                 img.ScaleBy(scale);
 
