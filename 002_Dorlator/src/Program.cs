@@ -104,21 +104,26 @@ namespace Dorlator
                 // If Connect returns false, only the start and stop times are written.
                 if (vmwareService.Connect(args[0 + extraFlagCount], args[1 + extraFlagCount], args[2 + extraFlagCount]))
                 {
-                    if(control == true)
+                    try
                     {
-                        vmwareService.ControlVMs(args[3 + extraFlagCount], args[4 + extraFlagCount]);
-                    }
-                    else
-                    {
+                        if(control == true)
+                        {
+                            vmwareService.ControlVMs(args[3 + extraFlagCount], args[4 + extraFlagCount]);
+                        }
+                        else
+                        {
                             //Gather basic information about the host
                             vmwareService.GatherHostInfo();
 
                             // Read the VMs
                             vmwareService.EnumerateVMsAndStats();
+                        }
                     }
-
-
-                    vmwareService.Disconnect();
+                    finally
+                    {
+                        // The session is logged out even when the work above throws.
+                        vmwareService.Disconnect();
+                    }
                 }
             }
             catch (Exception e)

@@ -1141,6 +1141,7 @@ namespace Dorlator
 
       if (results == null)
       {
+        Writer.WriteEndElement();
         WriteTimeStamp("END GatherHostInfo() - no properties");
         return;
       }
