@@ -60,7 +60,7 @@ namespace Dorlator
             "VirtualMachine"
     };
 
-    private static string[] computerResourceTypes = new string[] {
+    private static string[] computeResourceTypes = new string[] {
             "ComputeResource",
             "ClusterComputeResource"
     };
@@ -143,9 +143,9 @@ namespace Dorlator
       }
       else if (String.Compare(a, "ComputeResource") == 0)
       {
-        for (int i = 0; i < computerResourceTypes.Length; ++i)
+        for (int i = 0; i < computeResourceTypes.Length; ++i)
         {
-          if (String.Compare(computerResourceTypes[i], b) == 0)
+          if (String.Compare(computeResourceTypes[i], b) == 0)
           {
             return true;
           }
