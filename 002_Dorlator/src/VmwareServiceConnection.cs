@@ -226,7 +226,7 @@ namespace Dorlator
           Hashtable props = (Hashtable)tInfo[t];
           int ii = 0;
           pSpec.type = t;
-          pSpec.all = (props.Count == 0) ? true : false;
+          pSpec.all = props.Count == 0;
           pSpec.pathSet = new string[props.Count];
           foreach (string p in props.Keys)
           {
@@ -436,9 +436,7 @@ namespace Dorlator
         Vmware.DynamicProperty[] dynamicProperty = objContent[0].propSet;
         if (dynamicProperty != null)
         {
-          Object dynamicPropertyVal = dynamicProperty[0].val;
-          String dynamicPropertyValType = dynamicPropertyVal.GetType().FullName;
-          propertyValue = dynamicPropertyVal;
+          propertyValue = dynamicProperty[0].val;
         }
       }
       return propertyValue;
@@ -522,7 +520,6 @@ namespace Dorlator
       Vmware.PropertyFilterUpdate filtup = null;
       Vmware.ObjectUpdate[] objupary = null;
       Vmware.ObjectUpdate objup = null;
-      Vmware.PropertyChange[] propchgary = null;
       Vmware.PropertyChange propchg = null;
 
       while (!reached)
@@ -544,7 +541,6 @@ namespace Dorlator
             filtup = filtupary[fi];
             objupary = filtup.objectSet;
             objup = null;
-            propchgary = null;
 
             for (int oi = 0; oi < objupary.Length; oi++)
             {
@@ -707,7 +703,6 @@ namespace Dorlator
             Vmware.LocalizedMethodFault fault = taskinfo.error;
             if (fault != null)
             {
-              String reason = fault.localizedMessage;
               Writer.WriteElementString("error", "Task failed to complete.  Fault: " + fault.fault.ToString() + ". Message: " + fault.localizedMessage);
             }
           }
@@ -753,7 +748,7 @@ namespace Dorlator
       {
         // Build connection
         VmService = new Vmware.VimService();
-        VmService.Url = connectTo + "";
+        VmService.Url = connectTo;
         // The cookie container keeps the session cookie from Login, which later calls need in
         // order to run in that session.
         VmService.CookieContainer = new System.Net.CookieContainer();
